@@ -107,7 +107,7 @@ namespace Keychain
         private void OnDestroy()
         {
             // Removes only the patches made under this Harmony id.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
     }
 }
