@@ -73,10 +73,11 @@ namespace Keychain.Example
                     else Console.WriteLine("no keychain is open");
                     break;
                 case "give" when a.Length is 2 or 3:
-                    for (var n = Count(a); n > 0; n -= Stack(a[1]))
+                    var given = Prefab(a[1]).m_itemData;
+                    for (var n = Count(a); n > 0; n -= given.m_shared.m_maxStackSize)
                     {
-                        var item = Prefab(a[1]).m_itemData.Clone();
-                        item.m_stack = Math.Min(n, Stack(a[1]));
+                        var item = given.Clone();
+                        item.m_stack = Math.Min(n, given.m_shared.m_maxStackSize);
                         if (!bag.AddItem(item)) Console.WriteLine("the bag is full");
                     }
                     break;
@@ -191,8 +192,6 @@ namespace Keychain.Example
             var go = ObjectDB.instance.GetItemPrefab(name);
             return go ? go.GetComponent<ItemDrop>() : throw new FormatException();
         }
-
-        private static int Stack(string prefab) => Prefab(prefab).m_itemData.m_shared.m_maxStackSize;
 
         private static int Count(string[] a) => a.Length > 2 && int.TryParse(a[2], out var n) && n > 0 ? n : a.Length > 2 ? throw new FormatException() : 1;
 

@@ -81,10 +81,11 @@ namespace Keychain.Example
             foreach (var (prefab, key) in Doors)
             {
                 var go = Child(prefabs, prefab);
+                var holder = prefab == "cave_door" ? Child(go, "door") : go;
+                holder.SetActive(holder == go);
                 var keyPrefab = items.Find(i => i.name == key);
-                if (prefab == "cave_door") (go = Child(go, "door")).SetActive(false);
-                go.AddComponent<Door>().m_keyItem = keyPrefab ? keyPrefab.GetComponent<ItemDrop>() : null;
-                doors.Add(go.transform.parent == prefabs.transform ? go : go.transform.parent.gameObject);
+                holder.AddComponent<Door>().m_keyItem = keyPrefab ? keyPrefab.GetComponent<ItemDrop>() : null;
+                doors.Add(go);
             }
             doors.Add(Child(prefabs, Station));
 
