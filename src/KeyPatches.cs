@@ -81,7 +81,7 @@ internal static class KeyPatches
                 // Broken chains are skipped so their keys stay untouched.
                 if (!KeychainItem.IsKeychain(item) || KeychainStore.IsBroken(item)) continue;
                 var inv = KeychainStore.Get(item);
-                if (inv == null) continue;
+                if (inv == null || KeychainStore.IsBroken(item)) continue;
                 var n = inv.CountItems(name, itemQuality, worldLevelBased);
                 if (n <= 0) continue;
                 var take = Mathf.Min(n, left);

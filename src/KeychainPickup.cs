@@ -14,7 +14,7 @@ namespace Keychain
             Inventory main = me.GetInventory();
             // Broken rings are excluded. Equipped rings sort first, and the sort is stable, so
             // ties keep inventory order.
-            var rings = main.GetAllItems().Where(KeychainItem.IsKeychain).Where(c => !KeychainStore.IsBroken(c))
+            var rings = main.GetAllItems().Where(KeychainItem.IsKeychain).Where(c => KeychainStore.Get(c) != null && !KeychainStore.IsBroken(c))
                             .OrderByDescending(c => c.m_equipped).ToList();
             if (rings.Count == 0) return;
 
