@@ -78,9 +78,9 @@ internal static class KeyPatches
             foreach (var item in __instance.GetAllItems().ToArray())
             {
                 if (left <= 0) break;
-                // Broken chains are skipped so their keys stay untouched.
-                if (!KeychainItem.IsKeychain(item) || KeychainStore.IsBroken(item)) continue;
+                if (!KeychainItem.IsKeychain(item)) continue;
                 var inv = KeychainStore.Get(item);
+                // Broken chains are skipped so their keys stay untouched.
                 if (inv == null || KeychainStore.IsBroken(item)) continue;
                 var n = inv.CountItems(name, itemQuality, worldLevelBased);
                 if (n <= 0) continue;
