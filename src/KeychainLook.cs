@@ -21,8 +21,8 @@ namespace Keychain
             public Vector3 Point, Up, Normal;
             /// <summary>Longest side; the ring grows for longer keys.</summary>
             public float Length;
-            public Hang(Vector3 point, Vector3 up, Vector3 dir, float length) =>
-                (Point, Up, Normal, Length) = (point, up, dir, length);
+            public Hang(Vector3 point, Vector3 up, Vector3 normal, float length) =>
+                (Point, Up, Normal, Length) = (point, up, normal, length);
         }
 
         /// <summary>
@@ -60,12 +60,12 @@ namespace Keychain
                     if (go) keys.Add((go, Known.TryGetValue(prefab, out Hang h) ? h : Guess(go)));
                 }
 
-            // R is at least 0.6 and grows to the longest key. It scales the ring but is not its
-            // radius: r = 0.3R. A 0.836 key gives r ≈ 0.251 and tube ≈ 0.021.
-            float R = 0.6f;
-            foreach (var k in keys) R = Mathf.Max(R, k.hang.Length);
-            float r = 0.3f * R;
-            float tube = 0.025f * R;
+            // The scale is at least 0.6 and grows to the longest key. The ring's radius is
+            // r = 0.3 × scale. A 0.836 key gives r ≈ 0.251 and tube ≈ 0.021.
+            float scale = 0.6f;
+            foreach (var k in keys) scale = Mathf.Max(scale, k.hang.Length);
+            float r = 0.3f * scale;
+            float tube = 0.025f * scale;
             float tilt = keys.Count == 0 ? 25f : 58f; // shallower tilt while empty
             var orient = Quaternion.Euler(0f, tilt, 0f);
             // The ring centre sits r above the origin, so the bottom of the ring's centre line
@@ -163,21 +163,21 @@ namespace Keychain
                     else box.Encapsulate(p);
                 }
             }
-            // The fallback length equals the minimum R, so a meshless key never enlarges the ring.
+            // The fallback length equals the minimum scale, so a meshless key never enlarges the ring.
             if (!any) return new Hang(Vector3.zero, Vector3.up, Vector3.forward, 0.6f);
 
             Vector3 size = box.size;
             // Index of the longest axis; ties go to the lower axis.
-            int cw = size.x >= size.y && size.x >= size.z ? 0 : size.y >= size.z ? 1 : 2;
+            int hi = size.x >= size.y && size.x >= size.z ? 0 : size.y >= size.z ? 1 : 2;
             int lo = size.x <= size.y && size.x <= size.z ? 0 : size.y <= size.z ? 1 : 2;
             // When all sides are equal, both indices are 0, so the normal is moved to the next
             // axis.
-            if (lo == cw) lo = (cw + 1) % 3;
-            var up = Vector3.zero; up[cw] = 1f;
+            if (lo == hi) lo = (hi + 1) % 3;
+            var up = Vector3.zero; up[hi] = 1f;
             var normal = Vector3.zero; normal[lo] = 1f;
             // The hang point is 85% of the way from the centre to the top end, e.g. 0.2125 above
             // the centre for a 0.5 long key.
-            return new Hang(box.center + up * (size[cw] * 0.5f * 0.85f), up, normal, size[cw]);
+            return new Hang(box.center + up * (size[hi] * 0.5f * 0.85f), up, normal, size[hi]);
         }
 
         /// <summary>Strips the necklace's own renderers and puts an empty ring in their place.</summary>
