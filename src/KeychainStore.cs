@@ -81,7 +81,7 @@ internal static class KeychainStore
             amounts[name] += Math.Max(1, it.m_stack);
         }
 
-        const int icons = 5;
+        const int icons = KeychainLook.MaxShown;
         var take = new Dictionary<string, int>();
         // First every distinct key gets one icon, in box order. Only the first five distinct keys
         // show.
