@@ -121,13 +121,13 @@ internal static class KeychainWindow
     private static ItemData SameChain(Inventory bag, ItemData gone)
     {
         // A chain with no saved keys matches another with none, since both values are null.
-        gone.m_customData.TryGetValue(KeychainStore.DataKey, out var memory);
+        gone.m_customData.TryGetValue(KeychainStore.DataKey, out var saved);
         ItemData twin = null;
         foreach (var x in bag.GetAllItems())
         {
             if (x == gone || !KeychainItem.IsKeychain(x)) continue;
             x.m_customData.TryGetValue(KeychainStore.DataKey, out var other);
-            if (other != memory) continue;
+            if (other != saved) continue;
             // Two matches are ambiguous, so no twin is followed.
             if (twin != null) return null;
             twin = x;
